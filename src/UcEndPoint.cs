@@ -191,6 +191,9 @@ namespace UcDebuggerPipes
 
         private static PipeSecurity CreatePipeSecurity()
         {
+            // Off Windows there are no pipe access rules: null gives the default security.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return null;
+
             var security = new PipeSecurity();
             security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
             return security;
@@ -225,7 +228,8 @@ namespace UcDebuggerPipes
 
             int result = 0;
             // The lock covers both the write and the wait, so another sender cannot take an
-            // AddWatch reply. Other commands wait for the editor to drain the pipe.
+            // AddWatch reply. Other commands wait for the editor to drain the pipe (on Windows
+            // only).
             lock (_pipeLock)
             {
                 // Send the command ID and the string length
@@ -244,7 +248,7 @@ namespace UcDebuggerPipes
                 // Wait for a response...
                 if (cmdId == (int)DebuggerCommands.AddWatch)
                     result = ReadInt32(_pipeToVs);
-                else
+                else if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                     _pipeToVs.WaitForPipeDrain();
             }
 

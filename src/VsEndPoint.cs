@@ -108,6 +108,9 @@ namespace UcDebuggerPipes
 
         private static PipeSecurity CreatePipeSecurity()
         {
+            // Off Windows there are no pipe access rules: null gives the default security.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return null;
+
             var security = new PipeSecurity();
             // Only the current user's account is granted access, so the game must run under the
             // same account to connect.
