@@ -676,7 +676,9 @@ namespace UcDebuggerPipes
             {
                 CheckForShutdown();
             }
-            stream.EndRead(result);
+            // A read of no bytes is end of stream: the editor end has gone.
+            if (stream.EndRead(result) == 0)
+                throw new EndOfStreamException();
 
             return BitConverter.ToInt32(buffer, 0);
         }
