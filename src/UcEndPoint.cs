@@ -295,6 +295,7 @@ namespace UcDebuggerPipes
                             return (uint)id;
                         }
                     case DebuggerCommands.ClearWatch:
+                        _watches.ClearWatches((WatchType)(int)dw1);
                         return 0;
                     case DebuggerCommands.LockList:
                         _watches.LockList((WatchType)(int)dw1);
