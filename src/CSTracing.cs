@@ -98,11 +98,13 @@ namespace UcDebuggerPipes {
 
         internal int AddWatch(WatchType type, int parentIndex, string objectName, string data)
         {
-            // The increment is atomic, but the dictionary add after it is not locked, so
-            // concurrent adds can still collide with a clear.
-            var index = System.Threading.Interlocked.Increment(ref _nextId);
-            _watches.Add(index, new WatchData { _id = index, _parent = parentIndex, _type = type, _name = objectName, _data = data });
-            return index;
+            // Locked like the clears, which reset _nextId, so an add never meets a clear halfway.
+            lock (_watches)
+            {
+                var index = System.Threading.Interlocked.Increment(ref _nextId);
+                _watches.Add(index, new WatchData { _id = index, _parent = parentIndex, _type = type, _name = objectName, _data = data });
+                return index;
+            }
         }
 
         internal void ClearWatches()

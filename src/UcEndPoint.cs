@@ -142,13 +142,17 @@ namespace UcDebuggerPipes
             {
                 if (disposing)
                 {
+                    // The field is cleared first: closing a pipe that still waits for the editor
+                    // completes that wait, and OnPipeToVsConnectionComplete must then find no pipe.
+                    var pipeToVs = _pipeToVs;
+                    _pipeToVs = null;
                     try
                     {
                         if (_writerToVs != null) _writerToVs.Close();
-                        if (_pipeToVs != null)
+                        if (pipeToVs != null)
                         {
-                            _pipeToVs.Close();
-                            _pipeToVs.Dispose();
+                            pipeToVs.Close();
+                            pipeToVs.Dispose();
                         }
                     }
                     catch (IOException)
@@ -156,7 +160,6 @@ namespace UcDebuggerPipes
                     }
 
                     _writerToVs = null;
-                    _pipeToVs = null;
 
                     try
                     {
@@ -180,8 +183,9 @@ namespace UcDebuggerPipes
             if (_pipeToVs == null)
             {
                 // A new connection starts with an empty queue, so messages not yet processed are
-                // dropped.
-                _messageQueue = new Queue<KeyValuePair<int, string>>();
+                // dropped. The queue is emptied, not replaced, so every lock is on the same object.
+                if (_messageQueue == null) _messageQueue = new Queue<KeyValuePair<int, string>>();
+                lock (_messageQueue) _messageQueue.Clear();
                 var pipeToVsName = "WtDebuggerUc2Vs" + Process.GetCurrentProcess().Id;
 
                 _pipeToVs = new NamedPipeServerStream(pipeToVsName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, CreatePipeSecurity());

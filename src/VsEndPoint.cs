@@ -157,11 +157,15 @@ namespace UcDebuggerPipes
             {
                 if (disposing)
                 {
+                    // The field is cleared first: closing a pipe that still waits for the game
+                    // completes that wait, and OnPipeToUcConnectionComplete must then find no pipe.
+                    var pipeToUc = _pipeToUc;
+                    _pipeToUc = null;
                     try
                     {
                         if (_writerToUc != null) _writerToUc.Close();
                         if (_readerToUc != null) _readerToUc.Close();
-                        if (_pipeToUc != null) _pipeToUc.Close();
+                        if (pipeToUc != null) pipeToUc.Close();
                     }
                     catch (IOException)
                     {
@@ -169,7 +173,6 @@ namespace UcDebuggerPipes
 
                     _writerToUc = null;
                     _readerToUc = null;
-                    _pipeToUc = null;
 
                     try
                     {
@@ -609,7 +612,9 @@ namespace UcDebuggerPipes
             {
                 CheckForShutdown();
             }
-            stream.EndRead(result);
+            // A read of no bytes is end of stream: the game end has gone.
+            if (stream.EndRead(result) == 0)
+                throw new EndOfStreamException();
 
             return BitConverter.ToInt32(buffer, 0);
         }

@@ -200,9 +200,9 @@ namespace UcDebuggerPipes.SystemInfo
 
 				for (int handleIndex = 0; handleIndex < handleCount; handleIndex++)
 				{
-					// The buffer starts with a 4-byte count, then fixed-size records; record n
-					// starts at 4 + n * sizeof(SYSTEM_HANDLE).
-					IntPtr currentHandle = new IntPtr((ptrHandleInfoBuffer.ToInt64() + 4) + (handleIndex * Marshal.SizeOf(typeof(HandleInformation.SYSTEM_HANDLE))));
+					// The buffer starts with a 4-byte count, then fixed-size records aligned to a
+					// pointer; record n starts at IntPtr.Size + n * sizeof(SYSTEM_HANDLE).
+					IntPtr currentHandle = new IntPtr((ptrHandleInfoBuffer.ToInt64() + IntPtr.Size) + (handleIndex * Marshal.SizeOf(typeof(HandleInformation.SYSTEM_HANDLE))));
 					HandleInformation.SYSTEM_HANDLE systemHandleInfo = (HandleInformation.SYSTEM_HANDLE)Marshal.PtrToStructure(currentHandle, typeof(HandleInformation.SYSTEM_HANDLE));
 
 					//Verify handle Type
@@ -308,9 +308,9 @@ namespace UcDebuggerPipes.SystemInfo
 
 				if (UnsafeNativeMethods.NtQueryObject(handle, (uint)UnsafeNativeMethods.ObjectInformationClass.ObjectTypeInformation, typeInfo, length, out length) == 0)
 				{
-					// The type name is read as a Unicode string at a fixed offset of 0x60 into the
-					// returned block.
-					typeToken = Marshal.PtrToStringUni(new IntPtr(typeInfo.ToInt64() + 0x60));
+					// The block starts with the type name's UNICODE_STRING: a length in bytes, and
+					// the buffer pointer at offset IntPtr.Size.
+					typeToken = Marshal.PtrToStringUni(Marshal.ReadIntPtr(typeInfo, IntPtr.Size), (ushort)Marshal.ReadInt16(typeInfo) / 2);
 				}
 			}
 			finally
@@ -433,11 +433,11 @@ namespace UcDebuggerPipes.SystemInfo
 				//Query the object again
 				if (UnsafeNativeMethods.NtQueryObject(handle, (uint)UnsafeNativeMethods.ObjectInformationClass.ObjectNameInformation, nameInfo, length, out length) == 0)
 				{
-					//Cast the ptr to a structure to get the length of the string
+					//Cast the ptr to a structure to get the length of the string in bytes
 					ushort objLength = (ushort)Marshal.PtrToStructure(nameInfo, typeof(ushort));
 
-					//Using the namePtr member make into a ptr to it
-					IntPtr namePtr = (IntPtr)Marshal.PtrToStructure(new IntPtr(nameInfo.ToInt64() + 4), typeof(IntPtr));
+					//Using the namePtr member, which follows the lengths at IntPtr.Size, make into a ptr to it
+					IntPtr namePtr = (IntPtr)Marshal.PtrToStructure(new IntPtr(nameInfo.ToInt64() + IntPtr.Size), typeof(IntPtr));
 
 					if (namePtr == IntPtr.Zero)
 					{
@@ -445,7 +445,7 @@ namespace UcDebuggerPipes.SystemInfo
 					}
 
 					//Convert the pointer to the Unicode string
-					name = Marshal.PtrToStringUni(namePtr, objLength);
+					name = Marshal.PtrToStringUni(namePtr, objLength / 2);
 
 					//Check for the end Unicode marker. If found its part of the managed string 
 					//  so it must be removed.
@@ -654,12 +654,11 @@ namespace UcDebuggerPipes.SystemInfo
 				if (UnsafeNativeMethods.NtQueryInformationFile(fileHandle, ref ioStatus, fileInfo,
 					MEM_COMMIT, UnsafeNativeMethods.FILE_INFORMATION_CLASS.FileNameInformation) == IntPtr.Zero)
 				{
-					// The leading length field is read as a pointer-sized value and then used as a
-					// character count.
-					var strLength = ((IntPtr)Marshal.PtrToStructure(fileInfo, typeof(IntPtr))).ToInt32();
+					// The leading 4-byte length field counts bytes, two to a character.
+					var strLength = ((int)Marshal.PtrToStructure(fileInfo, typeof(int))) / 2;
 
 					// Create IntPtr for string start
-					IntPtr stringPtr = new IntPtr(fileInfo.ToInt64() + Marshal.SizeOf(typeof(IntPtr)));
+					IntPtr stringPtr = new IntPtr(fileInfo.ToInt64() + Marshal.SizeOf(typeof(int)));
 
 					// Convert the name to a managed string 
 					var name = Marshal.PtrToStringUni(stringPtr, strLength);
@@ -688,7 +687,7 @@ namespace UcDebuggerPipes.SystemInfo
 		protected bool IsSupportedHandle(ref HandleInformation.SYSTEM_HANDLE handle)
 		{
 			//Using Windows XP and above is supported
-			if (SystemInfoUtilities.NtMajorVersion >= 5)
+			if (Environment.OSVersion.Version >= new Version(5, 1))
 			{
 				return true;
 			}
@@ -707,14 +706,14 @@ namespace UcDebuggerPipes.SystemInfo
 			public int processId;
 			public HandleType handleType;
 			public short handleNumber;
-			public uint kernelAddress;
+			public IntPtr kernelAddress;
 			public uint flags;
 
 			public Microsoft.Win32.SafeHandles.SafeFileHandle Handle
 			{
 				// The wrapper does not own the handle, so disposing it never closes the underlying
 				// value.
-				get { return new SafeFileHandle(new IntPtr((int)handleNumber), false); }
+				get { return new SafeFileHandle(new IntPtr((ushort)handleNumber), false); }
 			}
 		}
 	}

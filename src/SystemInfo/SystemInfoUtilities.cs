@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 
 namespace UcDebuggerPipes.SystemInfo
@@ -23,7 +24,7 @@ namespace UcDebuggerPipes.SystemInfo
 
 				var deviceName = new StringBuilder(1000);
 
-				if (UnsafeNativeMethods.QueryDosDevice(drive, deviceName, deviceName.MaxCapacity) != 0)  //QueryDosDevice returns 0 if we pass it something unexpected
+				if (UnsafeNativeMethods.QueryDosDevice(drive, deviceName, deviceName.Capacity) != 0)  //QueryDosDevice returns 0 if we pass it something unexpected
 				{
 					var devName = deviceName.ToString();
 
@@ -36,9 +37,9 @@ namespace UcDebuggerPipes.SystemInfo
 						char driveLetter;
 						
 
-						uint serverIp;
+						ulong serverIp;
 
-						if (parts.Length != 5 || !char.TryParse(parts[2], out driveLetter) || !uint.TryParse(parts[3], out serverIp))
+						if (parts.Length != 5 || !char.TryParse(parts[2], out driveLetter) || !ulong.TryParse(parts[3], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out serverIp))
 						{
 							continue;
 						}
@@ -47,9 +48,10 @@ namespace UcDebuggerPipes.SystemInfo
 						devName = @"\Device\LanmanRedirector\" + sharedFolder;
 					}
 
-					// The match is a plain prefix test, so a device name that is a prefix of
-					// another device name can match too.
-					if (deviceFileName.StartsWith(devName, StringComparison.OrdinalIgnoreCase))
+					// The device name must be followed by a path separator or the end, so volume 1
+					// does not match a file on volume 10.
+					if (deviceFileName.StartsWith(devName, StringComparison.OrdinalIgnoreCase) &&
+						(deviceFileName.Length == devName.Length || deviceFileName[devName.Length] == '\\'))
 					{
 						fsFileName = drive;
 						fsFileName += deviceFileName.Substring(devName.Length);

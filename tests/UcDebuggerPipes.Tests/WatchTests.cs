@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using UcDebuggerPipes;
 using Xunit;
 
@@ -24,6 +25,23 @@ namespace UcDebuggerPipes.Tests
                 pair.Game.Send((int)DebuggerCommands.ClearWatch, (uint)WatchType.Local, 0, null, null);
                 Assert.Empty(pair.Pull("getlocals"));
                 Assert.Equal(new[] { "watch " + global + " Global -1 total 5" }, pair.Pull("getglobals"));
+            }
+        }
+
+        [Fact]
+        public async Task WatchesAddedWhileTheEditorResumesAllGetIds()
+        {
+            using (var pair = new Pair())
+            {
+                var resuming = Task.Run(() => { for (int i = 0; i < 300; i++) pair.Editor.Send(0xDEAD, "go"); });
+                var adding = Task.Run(() =>
+                {
+                    while (!resuming.IsCompleted)
+                        if (AddWatch(pair, WatchType.Local, -1, "count", "3") == 0) return false;
+                    return true;
+                });
+                Assert.Same(adding, await Task.WhenAny(adding, Task.Delay(10000)));
+                Assert.True(adding.Result);
             }
         }
 
