@@ -453,9 +453,9 @@ namespace UcDebuggerPipes
         {
             try
             {
-                var pipeToVsName = "WtDebuggerVs2Uc" + Process.GetCurrentProcess().Id;
+                var pipeToUcName = "WtDebuggerVs2Uc" + Process.GetCurrentProcess().Id;
 
-                using (NamedPipeClientStream client = new NamedPipeClientStream(".", pipeToVsName, PipeDirection.InOut))
+                using (NamedPipeClientStream client = new NamedPipeClientStream(".", pipeToUcName, PipeDirection.InOut))
                 {
                     while (_shutdownThread == 0)
                     {
@@ -522,8 +522,8 @@ namespace UcDebuggerPipes
 
                 if (str == "getuserwatches")
                 {
-                    WatchData[] userv = _watches.UserWatches.ToArray();
-                    SendWatches(userv, writer);
+                    WatchData[] userWatches = _watches.UserWatches.ToArray();
+                    SendWatches(userWatches, writer);
                     return;
                 }
 
@@ -658,18 +658,18 @@ namespace UcDebuggerPipes
         /// The layout must match the read loop in VsEndPoint.Send: a Watches tag byte and a count,
         /// then for each watch its id, parent, type byte, name and data.
         /// </summary>
-        private void SendWatches(WatchData[] locals, BinaryWriter writer)
+        private void SendWatches(WatchData[] watches, BinaryWriter writer)
         {
             writer.Write((byte)(int)DebuggerCommands.Watches);
-            writer.Write(locals.Length);
+            writer.Write(watches.Length);
 
-            for (int i = 0; i < locals.Length; ++i)
+            for (int i = 0; i < watches.Length; ++i)
             {
-                writer.Write(locals[i]._id);
-                writer.Write(locals[i]._parent);
-                writer.Write((byte)(int)locals[i]._type);
-                writer.Write(locals[i]._name);
-                writer.Write(locals[i]._data);
+                writer.Write(watches[i]._id);
+                writer.Write(watches[i]._parent);
+                writer.Write((byte)(int)watches[i]._type);
+                writer.Write(watches[i]._name);
+                writer.Write(watches[i]._data);
             }
         }
 

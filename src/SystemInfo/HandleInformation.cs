@@ -18,6 +18,7 @@ namespace UcDebuggerPipes.SystemInfo
 		private const uint MEM_COMMIT = 0x00001000;
 		private const uint PAGE_READWRITE = 0x04;
 		private const uint MEM_RELEASE = 0x00008000;
+		private const int FileNameInfoLength = 0x1000;
 
 		// List returned from all the calls to GetHandleList
 		private List<HandleInformation.SYSTEM_HANDLE> _handleInfos;
@@ -387,22 +388,22 @@ namespace UcDebuggerPipes.SystemInfo
 				}
 
 				//Handle queries specially based on type of HANDLE
-				int processIdToQuery;
+				int id;
 				// Process and thread handles return an id-based name at once and skip the object
 				// name query; file handles go on to that query only if a file name was found.
 				switch (type)
 				{
 					// Processes
 					case HandleType.Process:
-						processIdToQuery = GetProcessId(handle);
-						name = String.Format("PID: 0x{0}", processIdToQuery.ToString("X"));
+						id = GetProcessId(handle);
+						name = String.Format("PID: 0x{0}", id.ToString("X"));
 
 						return name;
 
 					// Threads
 					case HandleType.Thread:
-						processIdToQuery = GetThreadId(handle);
-						name = String.Format("TID: 0x{0}", processIdToQuery.ToString("X"));
+						id = GetThreadId(handle);
+						name = String.Format("TID: 0x{0}", id.ToString("X"));
 						return name;
 
 					// Files
@@ -647,12 +648,12 @@ namespace UcDebuggerPipes.SystemInfo
 			IntPtr fileInfo = IntPtr.Zero;
 			try
 			{
-				fileInfo = Marshal.AllocHGlobal(0x1000);
+				fileInfo = Marshal.AllocHGlobal(FileNameInfoLength);
 
 				UnsafeNativeMethods.IO_STATUS_BLOCK ioStatus = new UnsafeNativeMethods.IO_STATUS_BLOCK();
 
 				if (UnsafeNativeMethods.NtQueryInformationFile(fileHandle, ref ioStatus, fileInfo,
-					MEM_COMMIT, UnsafeNativeMethods.FILE_INFORMATION_CLASS.FileNameInformation) == IntPtr.Zero)
+					FileNameInfoLength, UnsafeNativeMethods.FILE_INFORMATION_CLASS.FileNameInformation) == IntPtr.Zero)
 				{
 					// The leading 4-byte length field counts bytes, two to a character.
 					var strLength = ((int)Marshal.PtrToStructure(fileInfo, typeof(int))) / 2;

@@ -37,9 +37,9 @@ namespace UcDebuggerPipes.SystemInfo
 						char driveLetter;
 						
 
-						ulong serverIp;
+						ulong logonId;
 
-						if (parts.Length != 5 || !char.TryParse(parts[2], out driveLetter) || !ulong.TryParse(parts[3], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out serverIp))
+						if (parts.Length != 5 || !char.TryParse(parts[2], out driveLetter) || !ulong.TryParse(parts[3], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out logonId))
 						{
 							continue;
 						}
