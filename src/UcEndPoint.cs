@@ -295,17 +295,17 @@ namespace UcDebuggerPipes
                 {
                     case DebuggerCommands.AddWatch:
                         {
-                            int id = _watches.AddWatch((WatchType)(int)dw1, (int)dw2, s1, s2);
+                            int id = _watches.AddWatch((WatchType)dw1, (int)dw2, s1, s2);
                             return (uint)id;
                         }
                     case DebuggerCommands.ClearWatch:
-                        _watches.ClearWatches((WatchType)(int)dw1);
+                        _watches.ClearWatches((WatchType)dw1);
                         return 0;
                     case DebuggerCommands.LockList:
-                        _watches.LockList((WatchType)(int)dw1);
+                        _watches.LockList((WatchType)dw1);
                         return 0;
                     case DebuggerCommands.UnlockList:
-                        _watches.UnlockList((WatchType)(int)dw1);
+                        _watches.UnlockList((WatchType)dw1);
                         return 0;
                     case DebuggerCommands.ShowDllForm:
                         // Routes incoming commands to the synchronous path until a resuming
@@ -660,14 +660,14 @@ namespace UcDebuggerPipes
         /// </summary>
         private void SendWatches(WatchData[] watches, BinaryWriter writer)
         {
-            writer.Write((byte)(int)DebuggerCommands.Watches);
+            writer.Write((byte)DebuggerCommands.Watches);
             writer.Write(watches.Length);
 
             for (int i = 0; i < watches.Length; ++i)
             {
                 writer.Write(watches[i]._id);
                 writer.Write(watches[i]._parent);
-                writer.Write((byte)(int)watches[i]._type);
+                writer.Write((byte)watches[i]._type);
                 writer.Write(watches[i]._name);
                 writer.Write(watches[i]._data);
             }

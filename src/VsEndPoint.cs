@@ -306,8 +306,7 @@ namespace UcDebuggerPipes
         /// </summary>
         protected virtual uint Receive(DebuggerCommands commandId, uint dword1, uint dword2, string string1, string string2)
         {
-            var reason = commandId;
-            switch (reason)
+            switch (commandId)
             {
                 case DebuggerCommands.ShowDllForm:
                     OnShow();

@@ -92,8 +92,7 @@ namespace UcDebuggerPipes {
         {
             // Returns a lazy query over the live dictionary, so enumerating it after a later add
             // or clear sees the changed contents or throws.
-            var children = _watches.Values.Where(watch => watch._parent == id);
-            return children;
+            return _watches.Values.Where(watch => watch._parent == id);
         }
 
         internal int AddWatch(WatchType type, int parentIndex, string objectName, string data)

@@ -175,7 +175,7 @@ namespace UcDebuggerPipes.SystemInfo
 					ptrHandleInfoBuffer = IntPtr.Zero;
 
 					// The extra 256 bytes leave room for handles opened between the two queries.
-					dwLength = new UIntPtr(dwReturn.ToUInt64() + (ulong)256);
+					dwLength = new UIntPtr(dwReturn.ToUInt64() + 256);
 
 					ptrHandleInfoBuffer = UnsafeNativeMethods.VirtualAlloc(IntPtr.Zero, dwLength, MEM_COMMIT, PAGE_READWRITE);
 				}
@@ -195,9 +195,6 @@ namespace UcDebuggerPipes.SystemInfo
 
 				// Get the count of handles
 				handleCount = (int)Marshal.PtrToStructure(ptrHandleInfoBuffer, typeof(int));
-
-				// Set the pointer to the first handle
-				//   Add four because Int is 4 byte in size
 
 				for (int handleIndex = 0; handleIndex < handleCount; handleIndex++)
 				{
@@ -230,7 +227,7 @@ namespace UcDebuggerPipes.SystemInfo
 
 							if (useHandle)
 							{
-								HandleType handleType = (HandleType)((short)systemHandleInfo.handleType);
+								HandleType handleType = systemHandleInfo.handleType;
 								// Only the low byte is kept as the type, so 0x011C becomes 0x1C.
 								handleType = (HandleType)((short)handleType % 256);
 								systemHandleInfo.handleType = handleType;
@@ -344,7 +341,7 @@ namespace UcDebuggerPipes.SystemInfo
 		public static HandleType GetTypeFromTypeToken(string typeToken)
 		{
 			// IndexOf gives -1 for a token not in StrTypes, including null, which maps to Unknown.
-			HandleType type = (HandleType)(short)StrTypes.IndexOf(typeToken);
+			HandleType type = (HandleType)StrTypes.IndexOf(typeToken);
 
 			if (type == (HandleType)(-1))
 			{
@@ -624,8 +621,7 @@ namespace UcDebuggerPipes.SystemInfo
 
 		public static SafeHandle OpenProcess(int processId)
 		{
-			var remoteHandle =  UnsafeNativeMethods.OpenProcess(UnsafeNativeMethods.ProcessAccess.DupHandle, true, processId);
-			return remoteHandle;
+			return UnsafeNativeMethods.OpenProcess(UnsafeNativeMethods.ProcessAccess.DupHandle, true, processId);
 		}
 
 		public static SafeHandle DuplicateHandle(SafeHandle hProcess, SafeHandle hRemote)
@@ -633,7 +629,7 @@ namespace UcDebuggerPipes.SystemInfo
 			SafeHandle localHandle = null;
 			// The copy keeps the source access rights; failure leaves localHandle as returned by
 			// the call and the result is not checked.
-			var success = UnsafeNativeMethods.DuplicateHandle(hProcess, hRemote, UnsafeNativeMethods.GetCurrentProcess(), out localHandle, 0, false, UnsafeNativeMethods.DuplicateHandleOptions.SameAccess);
+			UnsafeNativeMethods.DuplicateHandle(hProcess, hRemote, UnsafeNativeMethods.GetCurrentProcess(), out localHandle, 0, false, UnsafeNativeMethods.DuplicateHandleOptions.SameAccess);
 			return localHandle;
 		}
 
